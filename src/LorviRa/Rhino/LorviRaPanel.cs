@@ -324,7 +324,7 @@ namespace LorviRa.Rhino
                         _account,
                         Row(buyCredits, signOut, new global::Eto.Forms.Panel(), new global::Eto.Forms.Panel())),
                     Tabs(),
-                    _tab == 0 ? create : Column(10,
+                    _tab == 0 ? create : _tab == 2 ? _vault : Column(10,
                         new global::Eto.Forms.Label { Text = "In progress", Font = SystemFonts.Bold(12), TextColor = Palette.Text },
                         _jobList,
                         new global::Eto.Forms.Label { Text = "Past generations", Font = SystemFonts.Bold(12), TextColor = Palette.Text },
@@ -336,7 +336,7 @@ namespace LorviRa.Rhino
         private Control Footer()
         {
             var staging = new global::Eto.Forms.LinkButton { Text = Session.Shared.IsStaging ? "Use production" : "Use staging" };
-            staging.Click += (s, e) => Session.Shared.BaseUrl = Session.Shared.IsStaging ? "https://lorvira.example" : "https://staging.lorvira.example";
+            staging.Click += (s, e) => Session.Shared.BaseUrl = Session.Shared.IsStaging ? Session.ProductionUrl : Session.StagingUrl;
             return new global::Eto.Forms.StackLayout
             {
                 Spacing = 2,
@@ -747,11 +747,12 @@ namespace LorviRa.Rhino
                     _tab = index;
                     Build();
                     if (index == 1) LoadAccountModels();
+                    if (index == 2) LoadVault();
                 };
                 return button;
             }
 
-            return Row(Tab("Create", 0), Tab("Past generations", 1));
+            return Row(Tab("Create", 0), Tab("Past generations", 1), Tab("Your uploads", 2));
         }
 
         private static string AssetName(JToken asset)

@@ -13,5 +13,7 @@ namespace System.Runtime.CompilerServices
         /// version.
         /// </summary>
         public RefSafetyRulesAttribute(int version) => Version = version;
+
+        public readonly int Version;
     }
 }
