@@ -274,7 +274,7 @@ namespace LorviRa.Server
             return new JObject
             {
                 ["status"] = run.State,
-                ["runtime"] = new JObject { ["state"] = run.State, ["total_visits"] = run.Polls * 10, ["node_visits"] = visits },
+                ["runtime"] = new JObject { ["state"] = run.State, ["total_visits"] = run.Polls * 25, ["node_visits"] = visits },
             };
         }
 
