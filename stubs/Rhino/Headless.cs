@@ -243,7 +243,7 @@ namespace Rhino.Headless
         public static string Print()
         {
             var root = UI.Panels.Shown;
-            if (root == null) return "(no panel open)";
+            if (root == null) return "(no panel open)" + Environment.NewLine;
             var sb = new StringBuilder();
             int n = 0;
             foreach (var c in Walk(root))
