@@ -83,12 +83,12 @@ namespace LorviRa.Tests
             return output;
         }
 
-        /// <summary>The number the panel shows before the first usable control whose line holds this text.</summary>
-        public int Num(string text)
+        /// <summary>The number the panel shows before the first (or last) usable control whose line holds this text.</summary>
+        public int Num(string text, bool last = false)
         {
-            var m = Regex.Match(Panel, @"^\[(\d+)\] .*" + Regex.Escape(text), RegexOptions.Multiline);
-            Assert.True(m.Success, "No control \"" + text + "\" on the panel:\n" + Panel);
-            return int.Parse(m.Groups[1].Value);
+            var matches = Regex.Matches(Panel, @"^\[(\d+)\] .*" + Regex.Escape(text), RegexOptions.Multiline);
+            Assert.True(matches.Count > 0, "No control \"" + text + "\" on the panel:\n" + Panel);
+            return int.Parse(matches[last ? matches.Count - 1 : 0].Groups[1].Value);
         }
 
         public string Click(string text) => Do("click " + Num(text));

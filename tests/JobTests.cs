@@ -243,9 +243,9 @@ namespace LorviRa.Tests
                 Assert.Contains("Not enough credits to improve this model.", host.Click("(Create)"));
 
                 server.AddCredits("you@example.com", 100);
-                var panel = host.Click("(Past generations)");
+                host.Click("(Past generations)");
                 host.Do("answer OK");
-                host.Do("click " + Regex.Matches(panel, @"\[(\d+)\] \(Improve it\)").Cast<Match>().Last().Groups[1].Value);
+                host.Do("click " + host.Num("(Improve it)", last: true));
                 Assert.Contains("This version has been improved already.", host.Click("(Create)"));
             }
         }
@@ -283,7 +283,7 @@ namespace LorviRa.Tests
                 var panel = host.Click("(Past generations)");
                 Assert.Contains("A signet ring with a flat\n", panel.Substring(panel.IndexOf("Past generations\n")));
                 Assert.Contains("[image 110x110]", panel);
-                host.Do("click " + Regex.Matches(panel, @"\[(\d+)\] \(Insert into this file\)").Cast<Match>().Last().Groups[1].Value);
+                host.Do("click " + host.Num("(Insert into this file)", last: true));
                 Assert.Contains("LorviRa/A signet ring with a flat ", host.Do("Layers"));
             }
         }

@@ -120,7 +120,6 @@ namespace Rhino.Headless
                 if (args[0] is string file)
                     using (var image = System.Drawing.Image.FromFile(file)) this["Size"] = new Size(image.Width, image.Height);
                 else if (args.Length == 4) this["Size"] = new Size((int)args[1], (int)args[2]);
-                else if (args[0] is int w) this["Size"] = new Size(w, (int)args[1]);
                 return null;
             }
             return null;

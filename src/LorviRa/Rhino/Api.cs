@@ -125,18 +125,7 @@ namespace LorviRa.Rhino
       var url = (string)descriptor["url"] ?? (string)descriptor["uri"];
       if (string.IsNullOrEmpty(url)) throw new ApiException(0, "The file has no address to download from.");
       if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) url = _baseUrl + "/" + url.TrimStart('/');
-      byte[] bytes;
-      try
-      {
-        using (var request = Request(HttpMethod.Get, url))
-        using (var response = await Http.SendAsync(request, ct).ConfigureAwait(false))
-        {
-          if (!response.IsSuccessStatusCode) throw await Failure(response).ConfigureAwait(false);
-          bytes = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-        }
-      }
-      catch (ApiException) { throw; }
-      catch (Exception e) { throw Unreachable(e); }
+      var (_, bytes) = await Fetch(HttpMethod.Get, url, null, ct).ConfigureAwait(false);
 
       var expected = (string)descriptor["sha256"];
       if (!string.IsNullOrEmpty(expected))
@@ -174,17 +163,23 @@ namespace LorviRa.Rhino
 
     private async Task<JToken> Send(HttpMethod method, string path, HttpContent body = null, CancellationToken ct = default)
     {
+      var (status, bytes) = await Fetch(method, _baseUrl + path, body, ct).ConfigureAwait(false);
+      try { return JToken.Parse(Encoding.UTF8.GetString(bytes)); }
+      catch (JsonException) { throw new ApiException(status, "LorviRa sent an answer that couldn't be read."); }
+    }
+
+    /// <summary>One request: the answer's status and bytes, or ApiException.</summary>
+    private async Task<(int status, byte[] bytes)> Fetch(HttpMethod method, string url, HttpContent body, CancellationToken ct)
+    {
       try
       {
-        using (var request = Request(method, _baseUrl + path))
+        using (var request = Request(method, url))
         {
           request.Content = body;
           using (var response = await Http.SendAsync(request, ct).ConfigureAwait(false))
           {
             if (!response.IsSuccessStatusCode) throw await Failure(response).ConfigureAwait(false);
-            var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-            try { return JToken.Parse(text); }
-            catch (JsonException) { throw new ApiException((int)response.StatusCode, "LorviRa sent an answer that couldn't be read."); }
+            return ((int)response.StatusCode, await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false));
           }
         }
       }
