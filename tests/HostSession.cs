@@ -99,7 +99,8 @@ namespace LorviRa.Tests
         {
             Do("LorviRa");
             Type("[key:", Key = Server.KeyFor(email, admin));
-            return Click("(Connect)");
+            Click("(Connect)");
+            return WaitFor("<Sign out>", 10);
         }
 
         /// <summary>Waits (polling every 5 s) until the panel shows the text.</summary>

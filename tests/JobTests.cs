@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using LorviRa.Rhino;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using static LorviRa.Tests.HostSession;
 
@@ -40,7 +41,8 @@ namespace LorviRa.Tests
                 Assert.Contains("Paste the key from the Connect Rhino page first.", host.Click("(Connect)"));
 
                 host.Type("[key:", server.KeyFor("old@example.com", false, TimeSpan.FromMinutes(-1)));
-                Assert.Contains("That key isn't valid or has expired.", host.Do("enter " + host.Num("[key:")));
+                host.Do("enter " + host.Num("[key:"));
+                host.WaitFor("That key isn't valid or has expired.", 10);
 
                 host.Do("clipboard " + server.KeyFor("clip@example.com", false));
                 Assert.Contains("Sign out", host.WaitFor("clip@example.com", 10));
@@ -166,27 +168,44 @@ namespace LorviRa.Tests
         public void Job07_InsertsTheModelByItselfOrByTheButtonOntoItsLayers()
         {
             using (var server = NewServer())
-            using (var host = new HostSession(server))
             {
-                host.SignIn();
-                host.Click("Insert into the open file when ready");
-                Assert.Equal("False", (string)host.Settings["auto_insert"]);
-                Generate(host);
-                host.WaitFor("(Insert into this file)");
-                Assert.Contains("Default (visible): 0 objects", host.Do("Layers"));
-                Assert.DoesNotContain("LorviRa", host.Do("Layers"));
+                var folder = Folder();
+                using (var host = new HostSession(server, folder))
+                {
+                    host.SignIn();
+                    host.Click("Insert into the open file when ready");
+                    Assert.Equal("False", (string)host.Settings["auto_insert"]);
+                    Generate(host);
+                    host.WaitFor("(Insert into this file)");
+                    Assert.Contains("Default (visible): 0 objects", host.Do("Layers"));
+                    Assert.DoesNotContain("LorviRa", host.Do("Layers"));
 
-                host.Click("(Insert into this file)");
-                var layers = host.Do("Layers");
-                var part = "LorviRa/" + Regex.Match(layers, @"LorviRa/(Ring from 1 photo \d\d:\d\d)/Metal").Groups[1].Value;
-                Assert.Contains(part + "/Metal (visible): 2 objects: head, shank", layers);
-                Assert.Contains(part + "/Stones (visible): 1 objects: stone", layers);
-                Assert.Contains(part + "/Cut tools (hidden): 1 objects: seat", layers);
-                Assert.Contains(part + "/Before finishing (hidden): 2 objects", layers);
-                Assert.Contains("Selected: 1 (stone)", layers);
-                Assert.Contains("1 cut applied; 1 join applied.", host.Log.ToString());
-                Assert.Contains("Inserted into this file", host.Panel);
-                Assert.Equal(6, host.SavedJobs.Single()["InsertedIds"].Count());
+                    host.Click("(Insert into this file)");
+                    var layers = host.Do("Layers");
+                    var part = "LorviRa/" + Regex.Match(layers, @"LorviRa/(Ring from 1 photo \d\d\.\d\d)/Metal").Groups[1].Value;
+                    Assert.Contains(part + "/Metal (visible): 1 objects: shank", layers);
+                    Assert.Contains(part + "/Stones (visible): 1 objects: stone", layers);
+                    Assert.Contains(part + "/Cut tools (hidden): 1 objects: seat", layers);
+                    Assert.Contains(part + "/Before finishing (hidden): 3 objects", layers);
+                    Assert.Contains("Selected: 2 (stone, shank)", layers);
+                    Assert.Contains("1 cut applied; 1 join applied.", host.Log.ToString());
+                    Assert.Contains("Inserted into this file", host.Panel);
+                    Assert.Equal(6, host.SavedJobs.Single()["InsertedIds"].Count());
+                }
+
+                // A downloaded file that is no model says so on the job.
+                var file = Path.Combine(folder, "LorviRa.Rhino.json");
+                var settings = JObject.Parse(File.ReadAllText(file));
+                var photo = new Api(server.Url, server.KeyFor("you@example.com", false)).UploadPhotos(new[] { Photo("ring.png") }).Result[0];
+                settings["jobs"] = new JArray(new JObject { ["Id"] = "broken", ["Title"] = "Broken", ["State"] = "completed", ["StartedUtc"] = DateTime.UtcNow, ["ThreedmArtifact"] = photo.ToString() }).ToString();
+                File.WriteAllText(file, settings.ToString());
+                using (var host = new HostSession(server, folder))
+                {
+                    host.Do("LorviRa");
+                    host.Click("(Past generations)");
+                    host.Click("(Insert into this file)");
+                    host.WaitFor("Couldn't insert the model: the model file could not be read", 10);
+                }
             }
         }
 

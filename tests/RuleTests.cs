@@ -44,6 +44,9 @@ namespace LorviRa.Tests
             Assert.Equal("Stones", LayerOf(doc, "gem"));
             Assert.Equal("Cut tools", LayerOf(doc, "c1"));
             Assert.Equal(2, doc.Objects.Count(o => o.Attributes.Name == "top"));
+            // The weld is made of the cut shapes: c2 is taken out of it.
+            var weld = (Brep)doc.Objects.Single(o => doc.Layers[o.Attributes.LayerIndex].Name == "Metal").Geometry;
+            Assert.DoesNotContain(weld.Boxes, b => b.Min.X < 5 && 5 < b.Max.X && b.Min.Y < 0.5 && 0.5 < b.Max.Y && b.Min.Z < 3.5 && 3.5 < b.Max.Z);
             Assert.All(doc.Objects.Where(o => o.Attributes.Name == "top"), o => Assert.NotEqual("Stones", doc.Layers[o.Attributes.LayerIndex].Name));
             Assert.Equal(ids.Count, doc.Objects.Count());
             Assert.Equal(0u, doc.OpenUndoRecord);
@@ -73,7 +76,7 @@ namespace LorviRa.Tests
             var (_, ids) = Importer.Insert(doc, Model(Part(0, "band", null, null, 0, 0, 0, 1, 1, 1), Part(1, "gem", null, null, 0, 0, 1, 1, 1, 2)),
                 "Ring: (gold) [18k] {big} \"x\"; a very long name that goes past forty characters");
             var part = doc.Layers.Single(l => l.Name.StartsWith("Ring"));
-            Assert.Equal("Ring gold 18k big x a very long name tha " + DateTime.Now.ToString("HH:mm"), part.Name);
+            Assert.Equal("Ring gold 18k big x a very long name tha " + DateTime.Now.ToString("HH.mm"), part.Name);
 
             foreach (var id in ids) doc.Objects.Delete(id, true);
             doc.Layers.CurrentLayerIndex = doc.Layers.Single(l => l.Name == "Stones").Index;

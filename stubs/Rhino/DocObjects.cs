@@ -73,8 +73,10 @@ namespace Rhino.DocObjects
         public Layer this[int index] => _layers[index];
         public Layer FindId(Guid id) => _layers.FirstOrDefault(l => l.Id == id && !l.IsDeleted);
 
+        /// <summary>As Rhino does, refuses a name that holds a character a layer name can't, with -1.</summary>
         public int Add(Layer layer)
         {
+            if (layer.Name.IndexOfAny(":;\"()[]{}".ToCharArray()) >= 0) return -1;
             layer.Index = _layers.Count;
             _layers.Add(layer);
             return layer.Index;

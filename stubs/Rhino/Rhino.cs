@@ -12,6 +12,7 @@ namespace Rhino
     {
         static uint _serials;
         static RhinoDoc _active;
+        static readonly List<RhinoDoc> _docs = new List<RhinoDoc>();
         uint _undo;
 
         /// <summary>The one open document.</summary>
@@ -25,7 +26,13 @@ namespace Rhino
         /// <summary>The undo record still open, 0 when none (there is no undo engine).</summary>
         public uint OpenUndoRecord { get; private set; }
 
-        public RhinoDoc() { Layers = new LayerTable(this); }
+        public RhinoDoc() { Layers = new LayerTable(this); lock (_docs) _docs.Add(this); }
+
+        /// <summary>The document with this runtime serial number; null when there is none.</summary>
+        public static RhinoDoc FromRuntimeSerialNumber(uint serialNumber)
+        {
+            lock (_docs) return _docs.Find(d => d.RuntimeSerialNumber == serialNumber);
+        }
 
         public uint BeginUndoRecord(string description) => OpenUndoRecord = ++_undo;
         public bool EndUndoRecord(uint undoRecordSerialNumber)
@@ -105,7 +112,7 @@ namespace Rhino.FileIO
     }
 
     /// <summary>Reads the plain JSON model form that stands in for .3dm here.</summary>
-    public class File3dm
+    public class File3dm : IDisposable
     {
         public List<Layer> AllLayers { get; } = new List<Layer>();
         public List<File3dmObject> Objects { get; } = new List<File3dmObject>();
@@ -132,5 +139,8 @@ namespace Rhino.FileIO
             }
             catch (Exception) { return null; }
         }
+
+        /// <summary>Nothing native is held here.</summary>
+        public void Dispose() { }
     }
 }

@@ -18,11 +18,12 @@ namespace LorviRa.Rhino
         // Returns the message and the identity of every object on the part's layers.
         public static (string Message, List<Guid> Ids) Insert(RhinoDoc doc, string path, string title)
         {
-            var file = File3dm.Read(path);
+            using var file = File3dm.Read(path);
             if (file == null) throw new InvalidOperationException("the model file could not be read");
 
-            // The time makes an old copy easy to tell from the one that has just been asked for.
-            string stamp = DateTime.Now.ToString("HH:mm");
+            // The time makes an old copy easy to tell from the one that has just been asked for. It
+            // is written without a colon, which a layer name can't hold.
+            string stamp = DateTime.Now.ToString("HH.mm");
             string part = Clean(string.IsNullOrWhiteSpace(title) ? "Model" : title) + " " + stamp;
 
             // A part goes in its own layer together with the cut shapes it was cut with.
@@ -70,10 +71,9 @@ namespace LorviRa.Rhino
                 // The freshly opened part is the whole of what is being worked on, so it is
                 // what is left selected.
                 doc.Objects.UnselectAll();
-                foreach (var a in added)
+                foreach (var o in doc.Objects.Where(x => IsUnder(doc, x.Attributes.LayerIndex, piece)))
                 {
-                    var o = doc.Objects.FindId(a.id);
-                    if (o != null && o.Attributes.LayerIndex != cut && o.Attributes.LayerIndex != hidden) o.Select(true);
+                    if (o.Attributes.LayerIndex != cut && o.Attributes.LayerIndex != hidden) o.Select(true);
                 }
                 // The frame is skipped when nothing visible was added, because an empty box is not
                 // valid.
@@ -103,6 +103,8 @@ namespace LorviRa.Rhino
             var byName = added.Where(a => !string.IsNullOrEmpty(a.attr.Name))
                               .GroupBy(a => a.attr.Name).ToDictionary(g => g.Key, g => g.First());
             int cuts = 0, joins = 0, fails = 0;
+            // What each cut piece became, so a join takes the cut shapes and not the original.
+            var results = new Dictionary<Guid, Guid[]>();
             // A cutter may name several targets, separated by '|', and blank entries are dropped.
             // Grouping by target lets every cutter for one piece go into a single difference, so
             // "A|B" on one cutter and "A" on another gives two differences: A with two cutters, B
@@ -121,17 +123,17 @@ namespace LorviRa.Rhino
                     : Brep.CreateBooleanDifference(new[] { brep }, cutters, tol);
                 if (result == null || result.Length == 0) { fails++; continue; }
 
-                Replace(doc, piece.id, result, originals);
+                results[piece.id] = Replace(doc, piece.id, result, originals);
                 cuts++;
             }
 
             // Join the pieces of each join group back into one solid.
             foreach (var group in added.Where(a => a.name != "CUT_TOOLS" && a.name != "GEMS" && !string.IsNullOrEmpty(a.attr.GetUserString("join_group"))).GroupBy(a => a.attr.GetUserString("join_group")).Where(g => g.Count() > 1))
             {
-                // Objects are looked up again here because a cut may already have moved the
-                // original onto the hidden layer. The stored geometry would then be the uncut
-                // shape.
-                var members = group.Select(a => (obj: doc.Objects.FindId(a.id), id: a.id))
+                // A cut piece is replaced by what the cut made, because the cut has moved the
+                // original onto the hidden layer and its stored geometry is the uncut shape.
+                var members = group.SelectMany(a => results.TryGetValue(a.id, out var r) ? r : new[] { a.id })
+                                   .Select(id => (obj: doc.Objects.FindId(id), id))
                                    .Where(m => m.obj?.Geometry is Brep).ToList();
                 // At least two Breps must still be found, or there is nothing to union and the
                 // group is skipped without counting as a failure.
@@ -158,17 +160,18 @@ namespace LorviRa.Rhino
             return parts2.Count == 0 ? "Ready to edit." : string.Join("; ", parts2) + ".";
         }
 
-        static void Replace(RhinoDoc doc, Guid id, Brep[] result, int originals)
+        static Guid[] Replace(RhinoDoc doc, Guid id, Brep[] result, int originals)
         {
             var old = doc.Objects.FindId(id);
-            if (old == null) return;
+            if (old == null) return new Guid[0];
             var attr = old.Attributes.Duplicate();
             // Every resulting Brep is added with the old attributes, so a difference that splits a
             // piece keeps its name, user strings and layer on each part.
-            foreach (var r in result) doc.Objects.AddBrep(r, attr);
+            var ids = result.Select(r => doc.Objects.AddBrep(r, attr)).ToArray();
             // The original is moved, not deleted, so the unfinished shape stays on the hidden
             // layer for comparison or manual work.
             doc.Objects.ModifyAttributes(id, Hidden(old.Attributes, originals), true);
+            return ids;
         }
 
         static ObjectAttributes Hidden(ObjectAttributes attr, int layer)

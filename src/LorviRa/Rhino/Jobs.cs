@@ -161,9 +161,10 @@ namespace LorviRa.Rhino
         while (!token.IsCancellationRequested)
         {
           List<Job> active;
-          lock (_lock) { active = _jobs.Where(j => j.Running).ToList(); }
-          // Ends the loop once nothing is running; Add or ResumeSaved start it again.
-          if (active.Count == 0) break;
+          // Ends the loop once nothing is running; Add or ResumeSaved start it again. _poll is
+          // cleared under the same lock that Add takes, so a job added now starts a new loop.
+          lock (_lock) { active = _jobs.Where(j => j.Running).ToList(); if (active.Count == 0) _poll = null; }
+          if (active.Count == 0) return;
 
           // While signed out, jobs are not checked, so the GiveUpAfter timeout is not applied
           // either.
@@ -316,7 +317,7 @@ namespace LorviRa.Rhino
     /// <summary>Takes a previously inserted job's objects back out.</summary>
     public void RemoveInserted(Job job)
     {
-      var doc = RhinoDoc.ActiveDoc;
+      var doc = RhinoDoc.FromRuntimeSerialNumber(job.DocSerial);
       if (doc == null || job.InsertedIds == null) return;
 
       // Deletes as one undo step, so a single Undo restores every removed object.
@@ -342,6 +343,7 @@ namespace LorviRa.Rhino
         job.Error = (string)result.SelectToken("$..user_message");
       }
       catch (ApiException e) { job.Error = e.Message; }
+      catch (Exception) { /* the default text below is shown */ }
       // A blank server message or an empty exception message both fall back to this default text.
       job.Error = string.IsNullOrWhiteSpace(job.Error)
           ? "This generation could not be completed. Credits held for it are released." : job.Error;
@@ -378,12 +380,16 @@ namespace LorviRa.Rhino
           {
             // The document was captured before the download, so the model goes into the document
             // that was active when Insert was called.
-            var (note, ids) = Importer.Insert(doc, path, job.Title);
-            job.Inserted = true;
-            job.InsertedIds = ids.Select(g => g.ToString()).ToList();
-            job.DocSerial = doc.RuntimeSerialNumber;
-            job.ReviewNote = note;
-            job.Error = null;
+            try
+            {
+              var (note, ids) = Importer.Insert(doc, path, job.Title);
+              job.Inserted = true;
+              job.InsertedIds = ids.Select(g => g.ToString()).ToList();
+              job.DocSerial = doc.RuntimeSerialNumber;
+              job.ReviewNote = note;
+              job.Error = null;
+            }
+            catch (Exception ex) { job.Error = "Couldn't insert the model: " + ex.Message; }
             Changed();
           });
         }

@@ -228,10 +228,8 @@ namespace LorviRa.Rhino
                 if (!Session.Shared.SignedIn) status.TextColor = Danger;
             };
             watch.Start();
-            // This also stops the timer when the sign-in view is swapped out.
-            UnLoad += (s, e) => watch.Stop();
 
-            return new global::Eto.Forms.Scrollable
+            var view = new global::Eto.Forms.Scrollable
             {
                 Border = BorderType.None,
                 ExpandContentWidth = true,
@@ -251,6 +249,11 @@ namespace LorviRa.Rhino
                     new global::Eto.Forms.Label { Text = "You only do this once. Rhino remembers you.", Wrap = WrapMode.Word, TextColor = Muted, Font = Small },
                     Footer()),
             };
+            // The timer stops when this view is swapped out or the panel closes, and starts again
+            // when the panel shows it once more.
+            view.UnLoad += (s, e) => watch.Stop();
+            view.Load += (s, e) => watch.Start();
+            return view;
         }
 
         // The real tokens start eyJhbGciOi… and never contain a space.

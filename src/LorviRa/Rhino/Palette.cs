@@ -105,7 +105,7 @@ namespace LorviRa.Rhino
             g.AntiAlias = true;
             // The half-pixel inset with Width - 1 puts the 1 px border on pixel centres, so its
             // edges are not clipped.
-            var path = GraphicsPath.GetRoundRect(new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), 6);
+            using var path = GraphicsPath.GetRoundRect(new RectangleF(0.5f, 0.5f, Width - 1, Height - 1), 6);
 
             Color fill, text;
             if (!_enabled)
@@ -129,7 +129,7 @@ namespace LorviRa.Rhino
             if (!_primary && _enabled)
                 g.DrawPath(Palette.Border, path);
 
-            var font = SystemFonts.Bold(_primary ? 10 : 9);
+            using var font = SystemFonts.Bold(_primary ? 10 : 9);
             var size = g.MeasureString(font, _text ?? "");
             // Centres the text using its measured size, e.g. width 200 and text width 60 start
             // drawing at x = 70.
