@@ -163,8 +163,11 @@ namespace LorviRa.Rhino
           List<Job> active;
           // Ends the loop once nothing is running; Add or ResumeSaved start it again. _poll is
           // cleared under the same lock that Add takes, so a job added now starts a new loop.
-          lock (_lock) { active = _jobs.Where(j => j.Running).ToList(); if (active.Count == 0) _poll = null; }
-          if (active.Count == 0) return;
+          lock (_lock)
+          {
+            active = _jobs.Where(j => j.Running).ToList();
+            if (active.Count == 0) { _poll = null; return; }
+          }
 
           // While signed out, jobs are not checked, so the GiveUpAfter timeout is not applied
           // either.
