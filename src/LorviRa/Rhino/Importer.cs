@@ -151,13 +151,13 @@ namespace LorviRa.Rhino
                 joins++;
             }
 
-            var parts2 = new List<string>();
-            if (cuts > 0) parts2.Add(cuts + " cut" + (cuts == 1 ? "" : "s") + " applied");
-            if (joins > 0) parts2.Add(joins + " join" + (joins == 1 ? "" : "s") + " applied");
-            if (fails > 0) parts2.Add(fails + " left for you (originals are on the hidden \"Before finishing\" layer)");
+            var notes = new List<string>();
+            if (cuts > 0) notes.Add(cuts + " cut" + (cuts == 1 ? "" : "s") + " applied");
+            if (joins > 0) notes.Add(joins + " join" + (joins == 1 ? "" : "s") + " applied");
+            if (fails > 0) notes.Add(fails + " left for you (originals are on the hidden \"Before finishing\" layer)");
             bool cutTools = added.Any(a => a.name == "CUT_TOOLS");
-            if (cuts == 0 && joins == 0 && cutTools) parts2.Add("cut shapes are on the hidden \"Cut tools\" layer");
-            return parts2.Count == 0 ? "Ready to edit." : string.Join("; ", parts2) + ".";
+            if (cuts == 0 && joins == 0 && cutTools) notes.Add("cut shapes are on the hidden \"Cut tools\" layer");
+            return notes.Count == 0 ? "Ready to edit." : string.Join("; ", notes) + ".";
         }
 
         static Guid[] Replace(RhinoDoc doc, Guid id, Brep[] result, int originals)
