@@ -362,7 +362,7 @@ namespace LorviRa.Rhino
         private void UseSelectedPictures()
         {
             var doc = RhinoDoc.ActiveDoc;
-            var paths = Pictures.FromSelection(doc, out var skipped, out var missing);
+            var paths = Pictures.FromSelection(doc, out var skipped, out var notPictures);
 
             if (paths.Count == 0)
             {
@@ -391,10 +391,9 @@ namespace LorviRa.Rhino
                 if (_photos.Count >= 5) { rejected++; continue; }
                 _photos.Add(path);
             }
-            var firstPhoto = _photos.Count > 0;
-            Say(rejected > 0 ? "Only JPG, PNG or WEBP photos, up to " + 5 + ", can be used." : "", problem: rejected > 0);
+            Say(rejected > 0 ? "Only JPG, PNG or WEBP photos, up to 5, can be used." : "", problem: rejected > 0);
             // The first photo can change how much of the panel the photo strip needs.
-            if (firstPhoto) Build();
+            if (_photos.Count > 0) Build();
             RenderPhotos();
             Refresh();
         }
