@@ -433,9 +433,7 @@ namespace LorviRa.Rhino
                 }
 
                 var remove = new global::Eto.Forms.LinkButton { Text = "Remove" };
-                // Each Remove button keeps its own path.
-                var captured = path;
-                remove.Click += (s, e) => { _photos.Remove(captured); RenderPhotos(); Refresh(); };
+                remove.Click += (s, e) => { _photos.Remove(path); RenderPhotos(); Refresh(); };
 
                 _photoStrip.Items.Add(new global::Eto.Forms.StackLayout
                 {
@@ -900,7 +898,6 @@ namespace LorviRa.Rhino
             {
                 var thumb = new global::Eto.Forms.Panel { Size = new Size(96, 96) };
                 var use = new ActionButton("Use");
-                var captured = asset;
                 use.Click += async (s, e) =>
                 {
                     use.Enabled = false;
@@ -910,11 +907,11 @@ namespace LorviRa.Rhino
                         // The first present field is used, from artifact_url down to
                         // thumbnail_url. A plain string becomes a url/sha256 object; anything else
                         // is passed through as it is.
-                        var url = captured["artifact_url"] ?? captured["url"] ?? captured["uri"] ?? captured["thumbnail_url"];
-                        var descriptor = url.Type == Newtonsoft.Json.Linq.JTokenType.String
-                            ? (JToken)new JObject { ["url"] = url, ["sha256"] = captured["artifact_sha256"] ?? captured["sha256"] }
+                        var url = asset["artifact_url"] ?? asset["url"] ?? asset["uri"] ?? asset["thumbnail_url"];
+                        var descriptor = url.Type == JTokenType.String
+                            ? new JObject { ["url"] = url, ["sha256"] = asset["artifact_sha256"] ?? asset["sha256"] }
                             : url;
-                        var path = await Session.Shared.Api.DownloadToTemp(descriptor, "photo-" + (string)captured["id"] + ".jpg");
+                        var path = await Session.Shared.Api.DownloadToTemp(descriptor, "photo-" + (string)asset["id"] + ".jpg");
                         // Switches to the Create tab in photo mode before adding, so the new photo
                         // is visible.
                         _tab = 0;
@@ -944,7 +941,7 @@ namespace LorviRa.Rhino
                         },
                     },
                 });
-                LoadThumb(captured, thumb, 96);
+                LoadThumb(asset, thumb, 96);
             }
         }
 
