@@ -1027,13 +1027,12 @@ namespace LorviRa.Rhino
                     content.Add(new global::Eto.Forms.Label { Text = "Not quite right? LorviRa compares the model with your photos again and fixes what differs. The improved version arrives as a new model.", TextColor = Muted, Wrap = WrapMode.Word, Font = Small });
                 }
 
-                if (job.Inserted)
-                    if (job.InsertedIds?.Count > 0)
-                    {
-                        var remove = new global::Eto.Forms.LinkButton { Text = "Remove from file" };
-                        remove.Click += (s, e) => Jobs.Shared.RemoveInserted(job);
-                        content.Add(remove);
-                    }
+                if (job.Inserted && job.InsertedIds?.Count > 0)
+                {
+                    var remove = new global::Eto.Forms.LinkButton { Text = "Remove from file" };
+                    remove.Click += (s, e) => Jobs.Shared.RemoveInserted(job);
+                    content.Add(remove);
+                }
             }
             else
             {
